@@ -239,6 +239,23 @@ namespace Example
             g.Start();
         }
 
+        /// <summary>Installs the model replacement mod's stand-in: a replacement body on the player.</summary>
+        public static Transform InstallReplacement(PlayerControllerB p)
+        {
+            Transform model = Rig("Replacement", p.transform, new Vector3(0.2f, 1.4f, 0f)).transform;
+            p.gameObject.AddComponent<ModelReplacement.BodyReplacementBase>().Assign(model);
+            return model;
+        }
+
+        /// <summary>Installs Rocky's stand-in, standing at `at`.</summary>
+        public static Transform InstallRocky(Vector3 at)
+        {
+            var go = new GameObject("Rocky");
+            go.transform.position = at;
+            go.AddComponent<RockyCompanion.Rocky>();
+            return go.transform;
+        }
+
         /// <summary>Looks down by `pitch` degrees.</summary>
         public static void Aim(PlayerControllerB p, float pitch) =>
             p.gameplayCamera.transform.localRotation = Quaternion.Euler(pitch, 0f, 0f);
