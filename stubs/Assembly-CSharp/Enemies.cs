@@ -24,8 +24,8 @@ public class EnemyAI : NetworkBehaviour
     public PlayerControllerB inSpecialAnimationWithPlayer, stunnedByPlayer;
     public Vector3 serverPosition;
     public float AIIntervalTime = 0.2f, stunNormalizedTimer;
-    /// <summary>Record: how many times DoAIInterval ran to its end.</summary>
-    public int intervalsRun;
+    /// <summary>Records: how many times DoAIInterval ran to its end, and stuns taken.</summary>
+    public int intervalsRun, stunsTaken;
     private float _sinceInterval;
 
     public virtual void Update()
@@ -42,6 +42,7 @@ public class EnemyAI : NetworkBehaviour
 
     public void SetEnemyStunned(bool setToStunned, float setToStunTime = 1f, PlayerControllerB setStunnedByPlayer = null)
     {
+        stunsTaken++;
         stunNormalizedTimer = setToStunned ? setToStunTime : 0f;
         stunnedByPlayer = setStunnedByPlayer;
     }
