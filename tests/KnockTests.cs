@@ -104,6 +104,7 @@ public class KnockTests
     [Fact]
     public void ArcTriesSmallerArcsAndGivesUpWhenNoneLands()
     {
+        ThrowTests.Fresh();
         Vector3[] full = Knock.Arc(Vector3.zero, Vector3.forward, 4f, 10f, 0.4f, null, p => p);
         Vector3[] smaller = Knock.Arc(Vector3.zero, Vector3.forward, 4f, 10f, 0.4f, null, p => p.z < 7f ? p : null);
         Assert.InRange(full[^1].z, 9f, 11f);
