@@ -15,7 +15,7 @@ public class MultiplayerTests
     // ends after. `price` and `charges` are that machine's own config.
     private static Game Turn(ulong me, int players, Action<Game> world, Action<Game> play = null, int price = 120, int charges = 3)
     {
-        Game.Boot();
+        ThrowTests.Boot();
         Plugin.Price.Value = price;
         Plugin.Charges.Value = charges;
         Game g = ThrowTests.Fresh(me, players);

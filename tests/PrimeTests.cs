@@ -116,14 +116,18 @@ public class PrimeTests
     }
 
     [Fact]
-    public void PocketingOrDroppingWhilePrimingCancelsAndHidesTheArc()
+    public void PocketingOrDroppingWhilePrimingCancelsForEveryone()
     {
-        (Game g, ShockwaveGrenadeItem item) = Held();
+        (Game g, ShockwaveGrenadeItem item) = Held(first: g => Game.Network.ConnectClient(1));
+        Unity.Netcode.CustomMessagingManager.Wire.Clear();
+        bool? Told() => Unity.Netcode.CustomMessagingManager.Wire.LastOrDefault(p => p.To == 1)?.Bytes[8] is byte b ? b != 0 : null;
         item.ItemActivate(true, true);
+        Assert.True(Told());
         Engine.Run(0.3f);
         Game.Pocket(g.Me, item);
         Engine.Frame();
         Assert.False(item.Charging || AimArc.Visible);
+        Assert.False(Told());
         Assert.False(item.GetComponentInChildren<Light>(true).enabled);
 
         Game.Hold(g.Me, item);
@@ -132,6 +136,7 @@ public class PrimeTests
         Game.Drop(g.Me, item);
         Engine.Frame();
         Assert.False(item.Charging || AimArc.Visible);
+        Assert.False(Told());
     }
 
     [Fact]

@@ -31,9 +31,12 @@ public class ThrowTests
 
     internal static bool Logged(string text) => ManualLogSource.Lines.Any(l => l.Contains(text));
 
+    // The tests' process runs with the Mod Menu loaded; the example runs without it.
+    internal static void Boot() => Game.Boot(modMenu: true);
+
     internal static Game Fresh(ulong me = 0, int players = 1, bool landed = true)
     {
-        Game.Boot();
+        Boot();
         ManualLogSource.Lines.Clear();
         AudioSource.Played.Clear();
         return Game.Start(me, players, landed);
