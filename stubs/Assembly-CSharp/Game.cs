@@ -28,7 +28,6 @@ public class MenuManager : MonoBehaviour
 
 public class SelectableLevel : ScriptableObject
 {
-    public string PlanetName;
     public bool spawnEnemiesAndScrap = true;
 }
 

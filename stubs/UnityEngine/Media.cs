@@ -85,13 +85,10 @@ namespace UnityEngine
         public int renderQueue;
         public Material(Shader shader) { this.shader = shader; }
         public void SetColor(string n, Color c) => props[n] = c;
-        public Color GetColor(string n) => props.TryGetValue(n, out var v) ? (Color)v : default;
         public void SetFloat(string n, float f) => props[n] = f;
-        public float GetFloat(string n) => props.TryGetValue(n, out var v) ? (float)v : 0f;
         public bool HasProperty(string n) => props.ContainsKey(n);
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
         public void SetOverrideTag(string tag, string value) => props["tag:" + tag] = value;
         public void SetShaderPassEnabled(string pass, bool on) => props["pass:" + pass] = on;
     }
@@ -101,7 +98,6 @@ namespace UnityEngine
         internal Dictionary<string, object> props = new();
         public void SetColor(string n, Color c) => props[n] = c;
         public Color GetColor(string n) => props.TryGetValue(n, out var v) ? (Color)v : default;
-        public void Clear() => props.Clear();
     }
 
     public class Mesh : Object { }
@@ -162,9 +158,7 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { name = texture.name };
     }
 
     public static class ImageConversion

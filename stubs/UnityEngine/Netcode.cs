@@ -49,7 +49,6 @@ namespace Unity.Netcode
         private readonly byte[] _data;
         private int _pos;
         public FastBufferReader(byte[] data) { _data = data; }
-        public int Length => _data.Length;
 
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {
@@ -192,7 +191,6 @@ namespace Unity.Netcode
             NetworkObjectId = nm.SpawnManager.nextId++;
             nm.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
             IsSpawned = true;
-            foreach (NetworkBehaviour b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkSpawn();
         }
 
         public void Despawn(bool destroy = true)
@@ -220,7 +218,6 @@ namespace Unity.Netcode
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
-        public virtual void OnNetworkSpawn() { }
     }
 
     public struct NetworkObjectReference

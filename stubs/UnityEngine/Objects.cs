@@ -41,7 +41,6 @@ namespace UnityEngine
 
         public static void Destroy(Object o) => Destroy(o, 0f);
         public static void Destroy(Object o, float t) { if (o is not null && !o.destroyed) Engine.Pending.Add((o, Time.time + t)); }
-        public static void DestroyImmediate(Object o) => Engine.DestroyNow(o);
 
         public static void DontDestroyOnLoad(Object o)
         {
@@ -96,7 +95,6 @@ namespace UnityEngine
         public Transform transform { get; private set; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public GameObject gameObject => this;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
@@ -176,14 +174,12 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && go != null && go.activeInHierarchy;
         internal bool awoken, started;
     }
 
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.Run(new Coroutine { routine = routine, owner = this });
-        public void StopAllCoroutines() => Engine.Routines.RemoveAll(c => c.owner == this);
     }
 
     public class YieldInstruction { }
@@ -213,8 +209,6 @@ namespace UnityEngine
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void SetParent(Transform p, bool worldPositionStays = true)
@@ -244,7 +238,6 @@ namespace UnityEngine
             get => _parent == null ? _lr : _parent.rotation * _lr;
             set => _lr = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;
@@ -273,7 +266,6 @@ namespace UnityEngine
         public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
 
         internal void CopyLocal(Transform s) { _lp = s._lp; _lr = s._lr; _ls = s._ls; }
-        internal override void Cloned() => children = new List<Transform>();
     }
 
     public sealed class RectTransform : Transform
@@ -287,7 +279,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 1f / 60f;
-        public static int frameCount { get; internal set; }
     }
 
     /// <summary>The frame loop. Not part of Unity: the host's part calls Frame to run one frame.</summary>
@@ -309,7 +300,6 @@ namespace UnityEngine
         {
             Time.deltaTime = dt;
             Time.time += dt;
-            Time.frameCount++;
             var live = Behaviours.Where(b => b.awoken).OrderBy(Order).ToList();
             foreach (Behaviour b in live)
                 if (!b.started && Runs(b)) { b.started = true; Call(b, "Start"); }
