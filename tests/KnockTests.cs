@@ -108,6 +108,9 @@ public class KnockTests
         Vector3[] full = Knock.Arc(Vector3.zero, Vector3.forward, 4f, 10f, 0.4f, null, p => p);
         Vector3[] smaller = Knock.Arc(Vector3.zero, Vector3.forward, 4f, 10f, 0.4f, null, p => p.z < 7f ? p : null);
         Assert.InRange(full[^1].z, 9f, 11f);
+        // A point every 0.05 s: level flight covers equal steps between them, up to the landing.
+        float step = 10f / (2f * Mathf.Sqrt(2f * 20f * 4f) / 20f) * Knock.Step;
+        for (int i = 1; i < full.Length - 1; i++) Assert.Equal(step, full[i].z - full[i - 1].z, 3);
         Assert.InRange(smaller[^1].z, 5f, 7f);
         Assert.Null(Knock.Arc(Vector3.zero, Vector3.forward, 4f, 10f, 0.4f, null, p => null));
         // A snapped landing adds the point it snaps to.

@@ -37,6 +37,7 @@ public class PrimeTests
         Assert.Equal("Hold to prime, release to throw (3 left) : [LMB]", g.Hud.controlTipLines[0].text);
         Assert.InRange(Emissive(item), 1.5f, 4f);
         Quaternion restArms = Upper(g.Me.thisPlayerModelArms), restBody = Upper(g.Me.thisPlayerModel);
+        Quaternion restArmsLower = g.Me.thisPlayerModelArms.bones[2].localRotation, restBodyLower = g.Me.thisPlayerModel.bones[2].localRotation;
 
         item.ItemActivate(true, true);
         Assert.Contains(AudioSource.Played, p => p.clip == Registry.PinClip && p.source == item.GetComponent<AudioSource>());
@@ -55,8 +56,12 @@ public class PrimeTests
         Assert.Equal(AimArc.LastLanding, arc.GetPosition(arc.positionCount - 1));
         Assert.True(ring.enabled && Mathf.Abs(Vector3.Distance(ring.GetPosition(0), AimArc.LastLanding) - AimArc.RingRadius) < 0.1f);
 
-        Assert.True(Quaternion.Angle(restArms, Upper(g.Me.thisPlayerModelArms)) > 20f);
-        Assert.True(Quaternion.Angle(restBody, Upper(g.Me.thisPlayerModel)) > 40f);
+        // At full weight each bone is turned by exactly the WindUp angles.
+        Assert.Equal(-WindUp.ArmsUpper, Quaternion.Angle(restArms, Upper(g.Me.thisPlayerModelArms)), 0);
+        Assert.Equal(-WindUp.ArmsLower, Quaternion.Angle(restArmsLower, g.Me.thisPlayerModelArms.bones[2].localRotation), 0);
+        Assert.Equal(Quaternion.Angle(Quaternion.identity, Quaternion.AngleAxis(WindUp.BodyUpper, Vector3.right) * Quaternion.AngleAxis(WindUp.BodyOut, Vector3.forward)),
+            Quaternion.Angle(restBody, Upper(g.Me.thisPlayerModel)), 0);
+        Assert.Equal(-WindUp.BodyLower, Quaternion.Angle(restBodyLower, g.Me.thisPlayerModel.bones[2].localRotation), 0);
 
         Vector3 predicted = AimArc.LastLanding;
         item.ItemActivate(false, false);
