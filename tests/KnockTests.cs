@@ -82,9 +82,9 @@ public class KnockTests
         EnemyAI busy = Enemy(g, typeof(HoarderBugAI), new Vector3(0f, 0f, 3f), "Busy");
         busy.inSpecialAnimation = true;
         EnemyAI clinging = Enemy(g, typeof(CentipedeAI), new Vector3(0f, 0f, -3f), "Clinging");
-        Traverse(clinging, "clingingToCeiling", true);
+        SetPrivate(clinging, "clingingToCeiling", true);
         EnemyAI spider = Enemy(g, typeof(SandSpiderAI), new Vector3(2f, 0f, 2f), "Spider");
-        Traverse(spider, "onWall", true);
+        SetPrivate(spider, "onWall", true);
         Engine.Frame();
 
         Blast(Vector3.zero);
@@ -98,7 +98,7 @@ public class KnockTests
         Assert.True(immune.stunNormalizedTimer > 0f);
     }
 
-    private static void Traverse(object o, string field, object value) =>
+    private static void SetPrivate(object o, string field, object value) =>
         o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(o, value);
 
     [Fact]

@@ -167,7 +167,7 @@ public class PrimeTests
         Game g = ThrowTests.Fresh(players: 2);
         var item = (ShockwaveGrenadeItem)g.Buy(new Vector3(3f, 0f, 1f));
         Engine.Run(1f);
-        PlayerControllerBOf(g, 1, out var other);
+        var other = g.Players[1];
         Game.Hold(other, item);
         Quaternion rest = Upper(other.thisPlayerModel);
         item.RemotePriming = true;
@@ -175,6 +175,4 @@ public class PrimeTests
         Assert.True(Quaternion.Angle(rest, Upper(other.thisPlayerModel)) > 40f);
         Assert.False(AimArc.Visible);
     }
-
-    private static void PlayerControllerBOf(Game g, int i, out GameNetcodeStuff.PlayerControllerB p) => p = g.Players[i];
 }
