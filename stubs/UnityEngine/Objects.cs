@@ -324,7 +324,13 @@ namespace UnityEngine
             Pending.RemoveAll(p => p.obj.destroyed);
         }
 
-        private static int Order(Behaviour b) => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+        private static readonly Dictionary<Type, int> Orders = new();
+        private static int Order(Behaviour b)
+        {
+            if (!Orders.TryGetValue(b.GetType(), out int o))
+                Orders[b.GetType()] = o = b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            return o;
+        }
         private static bool Runs(Behaviour b) => !b.destroyed && b.enabled && b.go.activeInHierarchy;
 
         internal static void Call(Component c, string method)
