@@ -147,7 +147,7 @@ internal static class Knock {
                 Kind = Kind.Enemy, Id = enemy.NetworkObject.NetworkObjectId, Points = pts,
             });
             LastEnemies++;
-            LastLog.Add($"{name}: launched {Vector3.Distance(feet, pts[^1]):F1} m, {pts.Length * Step:F2} s");
+            LastLog.Add($"{name}: launched {Vector3.Distance(feet, pts[^1]):F1} m, {(pts.Length - 1) * Step:F2} s");
         }
     }
 

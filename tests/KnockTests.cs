@@ -37,8 +37,11 @@ public class KnockTests
         Assert.True(Flights.IsFlying(bug) && Flights.IsFlying(loose));
         Assert.Equal(Plugin.EnemyStunSeconds.Value, bug.stunNormalizedTimer, 1);
         int thoughts = bug.intervalsRun;
-        float top = 0f;
+        float top = 0f, from = Time.time;
         while (Flights.IsFlying(bug)) { Engine.Frame(); top = Mathf.Max(top, bug.transform.position.y); }
+        // The log line's flight time is the time the bug was in the air, to within a frame.
+        string line = Knock.LastLog.First(l => l.StartsWith("HoarderBugAI"));
+        Assert.InRange(float.Parse(line.Split(", ")[^1].TrimEnd(' ', 's')) - (Time.time - from), -0.02f, 0.02f);
         Assert.Equal(thoughts, bug.intervalsRun);
         Assert.InRange(top, 2f, Plugin.EnemyHeight.Value + 0.5f);
         Assert.InRange(Flat(bug.transform.position, bugFrom), Plugin.EnemyDistance.Value - 1f, Plugin.EnemyDistance.Value + 1f);
