@@ -143,13 +143,13 @@ namespace ShockwaveGrenade
         private const string MsgCounts = "SelriTix.Shockwave.Counts";
 
         /// <summary>
-        /// This lists every name from both sides, including the Knock message registered by its
-        /// literal name, so Unregister covers host and client alike.
+        /// This lists every name from both sides, including Knock's message, so Unregister covers
+        /// host and client alike.
         /// </summary>
         private static readonly string[] All =
         {
             MsgThrowRequest, MsgThrow, MsgConfigRequest, MsgConfig, MsgPriming, MsgCounts,
-            "SelriTix.Shockwave.Knock",
+            Knock.Msg,
         };
 
         private static bool _registered;
@@ -198,7 +198,7 @@ namespace ShockwaveGrenade
                 cmm.RegisterNamedMessageHandler(MsgThrow, OnThrow);
                 cmm.RegisterNamedMessageHandler(MsgConfig, OnConfig);
                 cmm.RegisterNamedMessageHandler(MsgCounts, OnCounts);
-                cmm.RegisterNamedMessageHandler("SelriTix.Shockwave.Knock", Knock.OnKnock);
+                cmm.RegisterNamedMessageHandler(Knock.Msg, Knock.OnKnock);
                 // Handlers are registered before this request goes out, so the reply with config
                 // and counts can't arrive unhandled.
                 Send(MsgConfigRequest, 0ul);
