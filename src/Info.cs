@@ -322,7 +322,7 @@ namespace ShockwaveGrenade
         {
             // The host clamps what a client asked for: flight time to 0-5 s and speed to 22,
             // keeping direction, so a 30 m/s request flies at 22 m/s along the same line.
-            seconds = Mathf.Clamp(seconds, 0f, 5f);
+            seconds = Mathf.Clamp(seconds, 0f, ShockwaveGrenadeItem.MaxFlightSeconds);
             vel = Vector3.ClampMagnitude(vel, 22f);
             var nm = NetworkManager.Singleton;
             if (!nm.SpawnManager.SpawnedObjects.TryGetValue(itemId, out var obj)) return;
