@@ -39,7 +39,7 @@ namespace ShockwaveGrenade
         internal const float InnerRadius = 0.12f;
         private const int RingPoints = 48;
         private const int InnerPoints = 16;
-        private const int HitMask = 268437761;
+        private const int HitMask = ShockwaveGrenadeItem.ThrowMask;
 
         private static readonly List<Vector3> Path = new List<Vector3>(320);
         private static readonly List<Vector3> Trimmed = new List<Vector3>(320);
