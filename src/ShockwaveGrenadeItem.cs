@@ -279,7 +279,7 @@ public class ShockwaveGrenadeItem : GrabbableObject
     {
         bool winding = (_charging || RemotePriming) && isHeld && !isPocketed && playerHeldBy != null;
         // Eases between 0 and 1 over 0.25 s.
-        _windUp = Mathf.MoveTowards(_windUp, winding ? 1f : 0f, Time.deltaTime / 0.25f);
+        _windUp = Mathf.MoveTowards(_windUp, winding ? 1f : 0f, Time.deltaTime / WindUp.EaseSeconds);
         if (playerHeldBy != null && isHeld && !isPocketed) WindUp.Apply(playerHeldBy, _windUp);
         else _windUp = 0f;
         base.LateUpdate();
