@@ -295,7 +295,7 @@ public class ShockwaveGrenadeItem : GrabbableObject
         float c = Charge;
         // Intensity is 4·(1+2c) scaled by 0.4 to 1. At c = 0 this ranges from 1.6 to 4, and at c =
         // 1 from 4.8 to 12. The pulse rate rises from 4 to 24 rad/s.
-        float pulse = 4f * (1f + 2f * c) * (0.7f + 0.3f * Mathf.Sin(Time.time * (4f + MaxSpeed * c)));
+        float pulse = 4f * (1f + 2f * c) * (0.7f + 0.3f * Mathf.Sin(Time.time * (4f + 20f * c)));
         foreach (Renderer r in _renderers)
         {
             if (r == null) continue;
