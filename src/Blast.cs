@@ -23,20 +23,20 @@ namespace ShockwaveGrenade
         public static void Fly(Vector3 from, Vector3 vel, Vector3 to, float seconds, BlastParams p,
             PlayerControllerB thrower)
         {
-            var homing = Registry.ModelAsset != null
+            var projectile = Registry.ModelAsset != null
                 ? UnityEngine.Object.Instantiate(Registry.ModelAsset)
                 : new GameObject();
-            homing.name = "ShockwaveProjectile";
+            projectile.name = "ShockwaveProjectile";
             // Colliders are removed so the projectile only follows the given arc and nothing in
             // the world collides with it.
-            foreach (var c in homing.GetComponentsInChildren<Collider>(true))
+            foreach (var c in projectile.GetComponentsInChildren<Collider>(true))
                 UnityEngine.Object.Destroy(c);
 
-            var b = homing.AddComponent<Blast>();
+            var b = projectile.AddComponent<Blast>();
             b._from = from; b._vel = vel; b._to = to; b._p = p; b._thrower = thrower;
             // Negative times become 0, and a zero duration explodes on the first Update.
             b._duration = Mathf.Max(0f, seconds);
-            homing.transform.position = from;
+            projectile.transform.position = from;
 
             PlayAt(Registry.ThrowClip, from, 0.8f, 20f);
         }

@@ -408,9 +408,9 @@ internal static class Knock {
 
         // The writer starts at 1 KiB and may grow to 256 KiB. An 81-point path takes 1 + 8 + 2 +
         // 81 × 12 = 983 bytes.
-        const int maxFloats = 256 * 1024;
+        const int maxBytes = 256 * 1024;
 
-        var w = new FastBufferWriter(1024, Unity.Collections.Allocator.Temp, maxFloats);
+        var w = new FastBufferWriter(1024, Unity.Collections.Allocator.Temp, maxBytes);
         try {
             // Path and point counts go out as ushort.
             ushort n = (ushort)paths.Count;
