@@ -416,15 +416,13 @@ internal static class Knock {
             ushort n = (ushort)paths.Count;
             w.WriteValueSafe(in n);
             foreach (Path p in paths) {
-                Path p2 = p;
-                byte k = (byte)p2.Kind;
+                byte k = (byte)p.Kind;
                 w.WriteValueSafe(in k);
-                w.WriteValueSafe(in p2.Id);
-                n = (ushort)p2.Points.Length;
+                w.WriteValueSafe(in p.Id);
+                n = (ushort)p.Points.Length;
                 w.WriteValueSafe(in n);
-                foreach (Vector3 pt in p2.Points) {
-                    Vector3 v = pt;
-                    w.WriteValueSafe(in v);
+                foreach (Vector3 pt in p.Points) {
+                    w.WriteValueSafe(in pt);
                 }
             }
             // Fragmented delivery, because one blast's paths can exceed a single packet.
