@@ -45,7 +45,7 @@ internal class Flights : MonoBehaviour {
             else if (nm != null
                      && nm.SpawnManager.SpawnedObjects.TryGetValue(path.Id, out NetworkObject spawned))
                 target = path.Kind == Knock.Kind.Enemy
-                    ? (Component)spawned.GetComponentInChildren<EnemyAI>()
+                    ? spawned.GetComponentInChildren<EnemyAI>()
                     : spawned.GetComponentInChildren<GrabbableObject>();
 
             // Unresolved targets, and targets already in the air, are skipped.
